@@ -82,7 +82,8 @@ public static class Host
                     break;
                 case "reload": Config(arg).Reload(); break;
                 case "show":
-                    foreach (var key in Config(arg).Keys) Console.WriteLine("  [" + key.Section + "] " + key.Key + " = " + Config(arg)[key].GetSerializedValue());
+                    var config = Config(arg);
+                    foreach (var key in config.Keys) Console.WriteLine("  [" + key.Section + "] " + key.Key + " = " + config[key].GetSerializedValue());
                     break;
                 case "scene": SceneManager.LoadScene(arg); break;
                 case "settings":
@@ -101,7 +102,11 @@ public static class Host
                     chosen.Choose(string.Equals(choice, "On", StringComparison.OrdinalIgnoreCase) ? 1 : 0);
                     Print(chosen);
                     break;
-                case "reset": Row(arg).ResetToDefault(); Print(Row(arg)); break;
+                case "reset":
+                    var reset = Row(arg);
+                    reset.ResetToDefault();
+                    Print(reset);
+                    break;
                 case "options":
                     foreach (var page in ModSettingsManager.Pages.Values)
                     {
