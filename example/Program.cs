@@ -59,7 +59,7 @@ public static class Host
         if (game != null) UnityEngine.Object.DestroyImmediate(game);
         game = new GameObject("RoR2Application");
         game.AddComponent<RoR2Application>();
-        Chainloader.Start(Plugins.Where(t => !leaveOut.Contains(((BepInPlugin)Attribute.GetCustomAttribute(t, typeof(BepInPlugin))).GUID)));
+        Chainloader.Start(Plugins.Where(t => !leaveOut.Contains(MetadataHelper.GetMetadata(t).GUID)));
         PlayerLoop.RunFrame();
         RoR2Application.onLoad?.Invoke();
         SceneManager.LoadScene("title");

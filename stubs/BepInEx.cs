@@ -45,6 +45,11 @@ namespace BepInEx
         public DependencyFlags Flags { get; }
     }
 
+    public static class MetadataHelper
+    {
+        public static BepInPlugin GetMetadata(Type pluginType) => (BepInPlugin)Attribute.GetCustomAttribute(pluginType, typeof(BepInPlugin));
+    }
+
     public static class Paths
     {
         /// <summary>Set by the host: the folder of the plugins' .cfg files.</summary>
@@ -55,7 +60,7 @@ namespace BepInEx
     {
         protected BaseUnityPlugin()
         {
-            var info = (BepInPlugin)Attribute.GetCustomAttribute(GetType(), typeof(BepInPlugin));
+            var info = MetadataHelper.GetMetadata(GetType());
             Logger = new ManualLogSource(info.Name);
             Config = new ConfigFile(Path.Combine(Paths.ConfigPath, info.GUID + ".cfg"));
         }
@@ -83,7 +88,7 @@ namespace BepInEx.Bootstrap
             PluginInfos.Clear();
             if (manager != null) UnityEngine.Object.DestroyImmediate(manager);
             manager = new GameObject("BepInEx_Manager");
-            var byGuid = plugins.ToDictionary(t => ((BepInPlugin)Attribute.GetCustomAttribute(t, typeof(BepInPlugin))).GUID);
+            var byGuid = plugins.ToDictionary(t => MetadataHelper.GetMetadata(t).GUID);
             foreach (var guid in byGuid.Keys) Load(guid, byGuid);
         }
 
