@@ -17,7 +17,6 @@ using UnityEngine.UI;
 
 namespace BriviTo.Keepsake
 {
-	#region  Keepsake/OverrideStore.cs
 	/// <summary>
 	///   One value that was applied, or may still need applying.
 	/// </summary>
@@ -286,9 +285,7 @@ namespace BriviTo.Keepsake
 			return sb.ToString();
 		}
 	}
-	#endregion
 
-	#region  Keepsake/TrackList.cs
 	/// <summary>
 	///   Which settings Keepsake keeps.
 	///   Rule syntax: guid[:section[:key]], separated by ',', ';' or line breaks, '*' as the glob (see <see cref="Glob" />).
@@ -426,9 +423,7 @@ namespace BriviTo.Keepsake
 			return p == pattern.Length;
 		}
 	}
-	#endregion
 
-	#region  Keepsake/OverrideEngine.cs
 	/// <summary>
 	///   Writes the kept values back over a plugin's config entries when they are applied or a reload of
 	///   that config finishes, and keeps the player's own changes to tracked settings in the store.
@@ -888,9 +883,7 @@ namespace BriviTo.Keepsake
 			return guid + " [" + section + "] " + key;
 		}
 	}
-	#endregion
 
-	#region  Keepsake/Integration.cs
 	/// <summary>
 	///   A boolean setting of another plugin, surfaced as a row on the game's Settings page.
 	///   Reads and writes that plugin's own config entry live.
@@ -1047,9 +1040,7 @@ namespace BriviTo.Keepsake
 			Entry.BoxedValue = on;
 		}
 	}
-	#endregion
 
-	#region  Keepsake/SettingsRows.cs
 	/// <summary>
 	///   Keepsake's rows on the game's Settings page: cloned CarouselControllers bound by setting name.
 	/// </summary>
@@ -1144,6 +1135,4 @@ namespace BriviTo.Keepsake
 			}
 		}
 	}
-
-	#endregion
 }
