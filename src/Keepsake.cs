@@ -505,8 +505,7 @@ namespace BriviTo.Keepsake
 				target = new Target { Guid = guid, File = file };
 				targets.Add(target);
 			}
-			Target capturedTarget = target;
-			file.SettingChanged += delegate(object sender, SettingChangedEventArgs e) { OnSettingChanged(capturedTarget, e); };
+			file.SettingChanged += delegate(object sender, SettingChangedEventArgs e) { OnSettingChanged(target, e); };
 			return true;
 		}
 

@@ -101,9 +101,9 @@ namespace BriviTo.Keepsake
             {
                 if (pair.Key == GUID || pair.Value == null) continue;
                 var instance = pair.Value.Instance;
-                // Casting to UnityEngine.Object uses Unity's overloaded equality, which also
-                // counts destroyed instances as null.
-                if (instance == (UnityEngine.Object)null) continue;   // Unity's null check
+                // The plugin is a UnityEngine.Object, so == is Unity's overloaded equality, which
+                // also counts destroyed instances as null.
+                if (instance == null) continue;
                 Engine.Attach(pair.Key, instance.Config);
             }
             // Every config is attached before ApplyAll, so saved choices are restored in a single
@@ -152,7 +152,7 @@ namespace BriviTo.Keepsake
             // Only a mod that is actually loaded gets a row.
             PluginInfo info;
             if (!Chainloader.PluginInfos.TryGetValue(integration.PluginGuid, out info) || info == null
-                || (UnityEngine.Object)info.Instance == (UnityEngine.Object)null)
+                || info.Instance == null)
             {
                 Say(integration.Label + ": " + integration.PluginGuid + " isn't installed, so no row.");
                 return;

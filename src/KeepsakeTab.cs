@@ -95,7 +95,7 @@ namespace BriviTo.Keepsake
             for (int i = 0; i < nav.headers.Count; i++)
             {
                 var root = nav.headers[i].headerRoot;
-                if (root != null && ((Component)template).transform.IsChildOf(root.transform)) { tab = i; break; }
+                if (root != null && template.transform.IsChildOf(root.transform)) { tab = i; break; }
             }
             if (tab < 0)
             {
