@@ -207,7 +207,7 @@ namespace BriviTo.Keepsake
             // The last tab that isn't the highlight, and the highest sibling
             // index among the tabs sharing its parent.
             MPButton templateTab = null;
-            int tabsParentIndex = -1;
+            int lastTabSiblingIndex = -1;
             Transform tabParent = null;
             // The scan goes from last to first, so the first non-highlight button found is the
             // last tab.
@@ -219,7 +219,7 @@ namespace BriviTo.Keepsake
                 // Only buttons under the first parent found count toward the sibling index, so the
                 // new button lands after the last tab in that bar.
                 if (candidate.transform.parent == tabParent)
-                    tabsParentIndex = Math.Max(tabsParentIndex, candidate.transform.GetSiblingIndex());
+                    lastTabSiblingIndex = Math.Max(lastTabSiblingIndex, candidate.transform.GetSiblingIndex());
                 // A button that contains the header highlight object is not used as the template,
                 // so the highlight is not copied along with it.
                 bool isHighlight = nav.headerHighlightObject != null && nav.headerHighlightObject.transform.IsChildOf(candidate.transform);
@@ -233,7 +233,7 @@ namespace BriviTo.Keepsake
 
             var tab = Instantiate(templateTab.gameObject, tabParent);
             tab.name = "GenericHeaderButton (Keepsake)";
-            tab.transform.SetSiblingIndex(tabsParentIndex + 1);
+            tab.transform.SetSiblingIndex(lastTabSiblingIndex + 1);
             // The scale is forced to one after cloning, so the copy shows at normal size whatever
             // scale the source button had.
             tab.transform.localScale = Vector3.one;
