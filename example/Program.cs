@@ -131,7 +131,7 @@ public static class Host
         return true;
     }
 
-    static ConfigFile Config(string guid) => Chainloader.PluginInfos[guid].Instance.Config;
+    public static ConfigFile Config(string guid) => Chainloader.PluginInfos[guid].Instance.Config;
     static HGHeaderNavigationController Tabs => panel.GetComponent<HGHeaderNavigationController>();
     static string Label(Component control) => control.GetComponentInChildren<LanguageTextMeshController>(true).token;
     static CarouselController Row(string label) => panel.GetComponentsInChildren<CarouselController>(false).First(r => r.nameLabel.token == label);

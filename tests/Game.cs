@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Reflection;
-using BepInEx.Bootstrap;
 using BepInEx.Configuration;
 using BriviTo.Keepsake;
 using HarmonyLib;
@@ -19,7 +18,7 @@ namespace Keepsake.Tests
     /// <summary>Starts the game through the example host on a new game folder and records what it prints.</summary>
     sealed class Game
     {
-        public readonly string Folder = Path.Combine(Path.GetTempPath(), "keepsake-tests", Guid.NewGuid().ToString("N"));
+        public readonly string Folder = NewPath("");
         public readonly StringWriter Output = new StringWriter();
 
         public Game(string keepsakeCfg = null, string ownCfg = null, params string[] leaveOut)
@@ -53,7 +52,10 @@ namespace Keepsake.Tests
             return Log.Substring(start);
         }
 
-        public ConfigEntryBase Entry(string guid, string section, string key) => Chainloader.PluginInfos[guid].Instance.Config[new ConfigDefinition(section, key)];
+        public ConfigEntryBase Entry(string guid, string section, string key) => Host.Config(guid)[new ConfigDefinition(section, key)];
+
+        /// <summary>A path in a new folder under the temp folder.</summary>
+        public static string NewPath(string name) => Path.Combine(Path.GetTempPath(), "keepsake-tests", Guid.NewGuid().ToString("N"), name);
 
         public static void Write(string path, string text)
         {

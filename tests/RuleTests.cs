@@ -10,12 +10,10 @@ namespace Keepsake.Tests
     /// <summary>The rules the jobs rest on: the store's file, matching, the engine and the integrations.</summary>
     public class RuleTests
     {
-        static string NewPath(string name) => Path.Combine(Path.GetTempPath(), "keepsake-tests", Guid.NewGuid().ToString("N"), name);
-
         [Fact]
         public void StoreReadsHeadersAndTheFirstSeparatorAndWritesWhatItReads()
         {
-            string path = NewPath("keepsake.cfg");
+            string path = Game.NewPath("keepsake.cfg");
             Game.Write(path, "# comment\n  [ g ]  \nA :: B :: C = 1\n :: k = 2\nS::K=x = y\n");
             var warnings = new List<string>();
             var store = new OverrideStore(path);
@@ -55,10 +53,10 @@ namespace Keepsake.Tests
 
         sealed class Rig
         {
-            public readonly OverrideStore Store = new OverrideStore(NewPath("keepsake.cfg"));
+            public readonly OverrideStore Store = new OverrideStore(Game.NewPath("keepsake.cfg"));
             public readonly TrackList Tracked = new TrackList();
             public readonly List<string> Warnings = new List<string>();
-            public readonly ConfigFile File = new ConfigFile(NewPath("mod.cfg"));
+            public readonly ConfigFile File = new ConfigFile(Game.NewPath("mod.cfg"));
             public readonly ConfigEntry<bool> Flag;
             public readonly OverrideEngine Engine;
 
@@ -126,7 +124,7 @@ namespace Keepsake.Tests
         public void AnIntegrationNeedsItsModsBoolSetting()
         {
             var warnings = new List<string>();
-            var file = new ConfigFile(NewPath("mod.cfg"));
+            var file = new ConfigFile(Game.NewPath("mod.cfg"));
             Assert.False(Integration.AutoSprint.Resolve(file, warnings.Add));
             file.Bind("General", "Enable Mod", 1, "not a bool");
             Assert.False(Integration.AutoSprint.Resolve(file, warnings.Add));
